@@ -1,0 +1,92 @@
+using CommonUtils.Utils;
+using System;
+using System.Net.WebSockets;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace CommonUtils.Network
+{
+    public interface IClientWebSocketWrapper
+    {
+        Task ConnectAsync(Uri uri);
+        string GetBuffer(int timeout = 5 * 1000, int maxBufferSize = 4 * 1024);
+        void Close();
+    }
+
+    public class ClientWebSocketWrapper : IClientWebSocketWrapper, IDisposable
+    {
+        private bool _disposed = false;
+        private ClientWebSocket _clientWebSocket;
+
+        private const int NOTIFICATION_TIMEOUT = 30 * 1000; // 30 seconds
+        private const int MAX_BUFFER_SIZE = 4 * 1024; // 4k
+
+        private readonly object _disposeLock = new object();
+
+        public ClientWebSocketWrapper()
+        {
+            _clientWebSocket = new ClientWebSocket();
+        }
+
+        public Task ConnectAsync(Uri uri)
+        {
+            return _clientWebSocket.ConnectAsync(uri, CancellationToken.None);
+        }
+
+        public string GetBuffer(int timeout = NOTIFICATION_TIMEOUT, int maxBufferSize = MAX_BUFFER_SIZE)
+        {
+            var buffer = new byte[maxBufferSize];
+            var arraySegment = new ArraySegment<byte>(buffer);
+            WebSocketReceiveResult receiveResult = null;
+
+            Task.Run(async () =>
+            {
+                receiveResult = await _clientWebSocket.ReceiveAsync(arraySegment, CancellationToken.None);
+            }).Wait(timeout);
+
+            if (receiveResult == null)
+            {
+                return string.Empty;
+            }
+
+            return Encoding.UTF8.GetString(arraySegment.Array, 0, receiveResult.Count);
+        }
+
+        public void Close()
+        {
+            if (_clientWebSocket.State != WebSocketState.Closed)
+            {
+                try
+                {
+                    _clientWebSocket.Abort();
+                }
+                catch (Exception)
+                {
+                    // not relevant
+                }
+            }
+        }
+
+        public void Dispose()
+        {
+            DisposableUtils.DisposeSafe(ref _disposed, _disposeLock, OnDisposing);
+        }
+
+        protected virtual void OnDisposing()
+        {
+            if (_clientWebSocket != null)
+            {
+                try
+                {
+                    _clientWebSocket.Dispose();
+                }
+                catch (Exception)
+                {
+                    // not relevant
+                }
+                _clientWebSocket = null;
+            }
+        }
+    }
+}

@@ -1,0 +1,6 @@
+namespace CommonUtils.OsCommandLine
+{
+    public class CommandLineSwitch : CommandLineParameter
+    {
+    }
+}

@@ -1,0 +1,7 @@
+namespace CommonUtils.OsCommandLine
+{
+    public class CommandLineValue : CommandLineParameter
+    {
+        public string Value = string.Empty;
+    }
+}

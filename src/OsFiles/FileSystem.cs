@@ -1,0 +1,168 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Net.Http;
+using System.Security.Cryptography;
+using System.Text.RegularExpressions;
+using CommonUtils.OsDebugLog;
+using System.Security.Cryptography.X509Certificates;
+
+namespace CommonUtils.OsFiles
+{
+	public class FileSystem : CommonUtils.OsFiles.IFileSystem
+	{
+		private CommonUtils.OsFiles.IDirectoryInfoWrapper _directoryInfoWrapper;
+
+		public virtual string PublishedINFsPath {
+			get {
+				string text = Environment.GetEnvironmentVariable("SystemRoot");
+				if (text == null) {
+					return null;
+				}
+				return Path.Combine(text, "INF");
+			}
+		}
+
+		public FileSystem(CommonUtils.OsFiles.IDirectoryInfoWrapper directoryInfoWrapper)
+		{
+			_directoryInfoWrapper = directoryInfoWrapper;
+		}
+
+		public virtual string CalculateSHA384(string filename)
+		{
+			SHA384 sHA = SHA384.Create();
+			FileStream fileStream = File.OpenRead(filename);
+			string result = BitConverter.ToString(sHA.ComputeHash(fileStream)).Replace("-", "").ToLowerInvariant();
+			fileStream.Close();
+			return result;
+		}
+
+		public virtual DirectoryInfo CreateDirectory(string path)
+		{
+			return Directory.CreateDirectory(path);
+		}
+
+		public virtual void DeleteDirectory(string path, bool recursive)
+		{
+			Directory.Delete(path, recursive);
+		}
+
+		public virtual void DeleteFile(string path)
+		{
+			File.Delete(path);
+		}
+
+		public virtual void DirectoryCopy(string sourceDirName, string destDirName, bool copySubDirs)
+		{
+			_directoryInfoWrapper.Init(sourceDirName);
+			if (!_directoryInfoWrapper.Exists())
+			{
+				throw new DirectoryNotFoundException("Source directory does not exist or could not be found: " + sourceDirName);
+			}
+			DirectoryInfo[] directories = _directoryInfoWrapper.GetDirectories();
+			if (!Directory.Exists(destDirName))
+			{
+				Directory.CreateDirectory(destDirName);
+			}
+			FileInfo[] files = _directoryInfoWrapper.GetFiles();
+			foreach (FileInfo fileInfo in files)
+			{
+				string destFileName = Path.Combine(destDirName, fileInfo.Name);
+				fileInfo.CopyTo(destFileName, overwrite: true);
+			}
+			if (copySubDirs)
+			{
+				DirectoryInfo[] array = directories;
+				foreach (DirectoryInfo directoryInfo in array)
+				{
+					string destDirName2 = Path.Combine(destDirName, directoryInfo.Name);
+					DirectoryCopy(directoryInfo.FullName, destDirName2, copySubDirs);
+				}
+			}
+		}
+
+		public virtual bool DirectoryExists(string path)
+		{
+			return Directory.Exists(path);
+		}
+
+		public virtual void FileCopy(string sourceFileName, string destFileName, bool overwrite)
+		{
+			File.Copy(sourceFileName, destFileName, overwrite);
+		}
+
+		public virtual FileStream FileCreate(string path, bool close = false)
+		{
+			FileStream fileStream = File.Create(path);
+			if (close)
+			{
+				fileStream.Close();
+			}
+			return fileStream;
+		}
+
+		public virtual bool FileExists(string path)
+		{
+			return File.Exists(path);
+		}
+
+		public virtual byte[] FileReadAllBytes(string path)
+		{
+			return File.ReadAllBytes(path);
+		}
+
+		public virtual string FileReadAllText(string path)
+		{
+			return File.ReadAllText(path);
+		}
+
+		public virtual void FileWriteAllBytes(string path, byte[] bytes)
+		{
+			File.WriteAllBytes(path, bytes);
+		}
+
+		public virtual string[] GetFilesFromDirectory(string path, string searchPattern, SearchOption searchOption)
+		{
+			return Directory.GetFiles(path, searchPattern, searchOption);
+		}
+
+		public virtual Uri GetUri(string path)
+		{
+			return new Uri(path);
+		}
+
+		public virtual bool ReplaceStringInFile(string filename, string search, string replace)
+		{
+			try
+			{
+				string[] array = Regex.Split(File.ReadAllText(filename), "\r\n");
+				for (int i = 0; i < array.Length; i++)
+				{
+					if (array[i].Contains(search))
+					{
+						array[i] = array[i].Replace(search, replace);
+					}
+				}
+				File.WriteAllLines(filename, array);
+			}
+			catch (Exception e)
+			{
+				Logger.Instance.Log(LogLevel.Error, e);
+				return false;
+			}
+			return true;
+		}
+
+		public string GetProcessFilePath(int processId)
+		{
+			return System.Diagnostics.Process.GetProcessById(processId).MainModule.FileName;
+		}
+
+		public X509Certificate2 GetCertificate(string path)
+		{
+			return null;
+		}
+
+
+	}
+}

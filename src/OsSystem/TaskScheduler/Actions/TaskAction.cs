@@ -1,0 +1,6 @@
+namespace CommonUtils.OsSystem.TaskScheduler.Actions
+{
+    public abstract class TaskAction
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace CommonUtils.OsSystem.TaskScheduler.Triggers
+{
+    public class DailyTrigger : IntervalTrigger
+    {
+    }
+}

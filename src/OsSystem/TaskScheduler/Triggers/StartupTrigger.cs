@@ -1,0 +1,9 @@
+namespace CommonUtils.OsSystem.TaskScheduler.Triggers
+{
+    /// <summary>
+    /// System startup trigger
+    /// </summary>
+    public class StartupTrigger : TaskTrigger
+    {
+    }
+}

@@ -1,0 +1,9 @@
+using CommonUtils.OsSystem.TaskScheduler.Triggers.Data;
+
+namespace CommonUtils.OsSystem.TaskScheduler.Triggers
+{
+    public class WeeklyTrigger : IntervalTrigger
+    {
+        public DaysOfTheWeek[] DaysOfWeek;
+    }
+}

@@ -1,0 +1,8 @@
+namespace CommonUtils.OsSystem
+{
+    internal enum WinTrustDataUIContext : uint
+    {
+        Execute,
+        Install,
+    }
+}
