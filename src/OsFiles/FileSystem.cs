@@ -158,9 +158,21 @@ namespace CommonUtils.OsFiles
 			return System.Diagnostics.Process.GetProcessById(processId).MainModule.FileName;
 		}
 
+		/// <summary>
+		/// Loads the certificate a certificate file holds, else the one a signed file is signed with.
+		/// </summary>
 		public X509Certificate2 GetCertificate(string path)
 		{
-			return null;
+			try
+			{
+				return X509CertificateLoader.LoadCertificateFromFile(path);
+			}
+			catch (CryptographicException)
+			{
+#pragma warning disable SYSLIB0057 // the loader above reads no signed files
+				return new X509Certificate2(X509Certificate.CreateFromSignedFile(path));
+#pragma warning restore SYSLIB0057
+			}
 		}
 
 

@@ -44,7 +44,7 @@ namespace CommonUtils.OsSystem.PnP
 
             try
             {
-                xmlDocumentWrapper.LoadFromString(runPnpUtilOutput);
+                xmlDocumentWrapper.LoadFromString(runPnpUtilOutput, int.MaxValue);
             }
             catch (XmlException ex)
             {
@@ -109,7 +109,7 @@ namespace CommonUtils.OsSystem.PnP
 
             try
             {
-                xmlDocumentWrapper.LoadFromString(runPnpUtilOutput);
+                xmlDocumentWrapper.LoadFromString(runPnpUtilOutput, int.MaxValue);
             }
             catch (XmlException ex)
             {

@@ -1,0 +1,10 @@
+namespace CommonUtils.OsSystem.PnP.ReturnCodes
+{
+    public enum PnPInstallerReturnCodes
+    {
+        Success,
+        RebootRequired,
+        Error,
+        NotFound
+    }
+}

@@ -1,0 +1,7 @@
+namespace CommonUtils.OsSystem.ResetEventWrapper
+{
+    public interface IManualResetEventWrapper : IResetEventWrapper
+    {
+        void Reset();
+    }
+}

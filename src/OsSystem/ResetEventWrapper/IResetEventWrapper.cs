@@ -1,0 +1,9 @@
+namespace CommonUtils.OsSystem.ResetEventWrapper
+{
+    public interface IResetEventWrapper
+    {
+        void Set();
+
+        void WaitOne();
+    }
+}

@@ -1,0 +1,9 @@
+using System.Windows;
+
+namespace CommonUtils.Wpf
+{
+    public interface IWpfWindowWrapperProvider
+    {
+        IWpfWindowWrapper GetWpfWindowWrapper(Window window);
+    }
+}
