@@ -2,7 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Net.Http;
+using System.Reflection.PortableExecutable;
 using System.Security.Cryptography;
+using System.Security.Cryptography.Pkcs;
 using System.Text.RegularExpressions;
 using CommonUtils.OsDebugLog;
 using System.Security.Cryptography.X509Certificates;
@@ -159,20 +161,37 @@ namespace CommonUtils.OsFiles
 		}
 
 		/// <summary>
-		/// Loads the certificate a certificate file holds, else the one a signed file is signed with.
+		/// Loads the certificate a certificate file holds, else the signer's certificate of a PKCS#7
+		/// signed file or of an Authenticode-signed program.
 		/// </summary>
 		public X509Certificate2 GetCertificate(string path)
 		{
+			byte[] data = File.ReadAllBytes(path);
 			try
 			{
-				return X509CertificateLoader.LoadCertificateFromFile(path);
+				return X509CertificateLoader.LoadCertificate(data);
 			}
 			catch (CryptographicException)
 			{
-#pragma warning disable SYSLIB0057 // the loader above reads no signed files
-				return new X509Certificate2(X509Certificate.CreateFromSignedFile(path));
-#pragma warning restore SYSLIB0057
+				SignedCms signedCms = new SignedCms();
+				signedCms.Decode(GetSignature(data));
+				return signedCms.SignerInfos[0].Certificate;
 			}
+		}
+
+		/// <summary>
+		/// A program keeps its signature in the PE certificate table, as a WIN_CERTIFICATE: its length,
+		/// two more header fields, then the PKCS#7 data. Any other file is taken to be PKCS#7 itself.
+		/// </summary>
+		private static byte[] GetSignature(byte[] data)
+		{
+			if (data.Length < 2 || data[0] != 'M' || data[1] != 'Z')
+			{
+				return data;
+			}
+			using PEReader peReader = new PEReader(new MemoryStream(data));
+			int offset = peReader.PEHeaders.PEHeader.CertificateTableDirectory.RelativeVirtualAddress;
+			return data.AsSpan(offset + 8, BitConverter.ToInt32(data, offset) - 8).ToArray();
 		}
 
 
