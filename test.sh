@@ -4,5 +4,11 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 export TEMP="${TEMP:-/tmp}"
+# The pnputil and cfgmgr32 stand-ins keep their driver store and device list under SystemRoot.
+export SystemRoot="$TEMP/CommonUtilsWindows"
+mkdir -p "$SystemRoot/INF" stubs/bin
+gcc -shared -fPIC -o stubs/bin/cfgmgr32.dll stubs/cfgmgr32.c
+export LD_LIBRARY_PATH="$PWD/stubs/bin${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
+export PATH="$PWD/stubs:$PATH"
 dotnet build example
 dotnet test tests/CommonUtils.Tests

@@ -110,6 +110,7 @@ namespace CommonUtils.OsExecute
                     else
                     {
                         isFinished = proc.WaitForExit(timeout);
+                        if (isFinished) proc.WaitForExit(); // drains the redirected output
                     }
 
                     Logger.Instance.Log(LogLevel.Debug, "isFinished = " + isFinished);

@@ -6,21 +6,44 @@ using Xunit;
 
 namespace CommonUtils.Tests
 {
-    [CollectionDefinition(nameof(LoggerTests), DisableParallelization = true)]
-    public class LoggerCollection
+    /// <summary>
+    /// Tests that change the Logger or the stand-ins' shared state run alone.
+    /// </summary>
+    [CollectionDefinition("Serial", DisableParallelization = true)]
+    public class SerialCollection
     {
     }
 
-    [Collection(nameof(LoggerTests))]
+    public class RecordingLogger : ILogger<LogLevel>
+    {
+        public List<string> Messages = new();
+        public LogLevel Level { get; set; }
+        public void Log(LogLevel level, string msg) { lock (Messages) Messages.Add(msg); }
+        public void Log(LogLevel level, Exception ex) => Log(level, ex.Message);
+
+        /// <summary>
+        /// Records what the library logs while the action runs.
+        /// </summary>
+        public static RecordingLogger During(Action action)
+        {
+            var original = Logger.Instance;
+            var recording = new RecordingLogger();
+            Logger.Init(recording);
+            try
+            {
+                action();
+            }
+            finally
+            {
+                Logger.Init(original);
+            }
+            return recording;
+        }
+    }
+
+    [Collection("Serial")]
     public class LoggerTests
     {
-        private class RecordingLogger : ILogger<LogLevel>
-        {
-            public List<string> Messages = new();
-            public LogLevel Level { get; set; }
-            public void Log(LogLevel level, string msg) => Messages.Add(msg);
-            public void Log(LogLevel level, Exception ex) => Messages.Add(ex.Message);
-        }
 
         [Fact]
         public void Log_WritesLevelsAtOrAboveTheFilterToTheFile()
@@ -51,19 +74,15 @@ namespace CommonUtils.Tests
         [Fact]
         public void Init_ReplacesTheInstance()
         {
-            var original = Logger.Instance;
-            var recording = new RecordingLogger();
-            Logger.Init(recording);
-            try
+            ILogger<LogLevel> during = null;
+            var recording = RecordingLogger.During(() =>
             {
+                during = Logger.Instance;
                 new OsCommandLine.CommandLineParser().AddSwitch("", "x", "");
-                Assert.Same(recording, Logger.Instance);
-                Assert.Contains("id cannot be empty", recording.Messages);
-            }
-            finally
-            {
-                Logger.Init(original);
-            }
+            });
+            Assert.Same(recording, during);
+            Assert.Contains("id cannot be empty", recording.Messages);
+            Assert.IsType<Logger>(Logger.Instance);
         }
     }
 }
