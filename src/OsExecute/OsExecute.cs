@@ -158,7 +158,7 @@ namespace CommonUtils.OsExecute
 
         public void OpenWebsite(string url)
         {
-            Process.Start(url);
+            Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
         }
     }
 }
