@@ -18,4 +18,12 @@ cp stubs/winget.exe "$XDG_DATA_HOME/Microsoft\WindowsApps\winget.exe"
 # The test project copies stubs/WindowsPowerShell into its output folder, the tests' current folder,
 # where OsExecute looks for WindowsPowerShell/v1.0/powershell.exe.
 dotnet build example
+# The tracing service (localhost:8082) and the named-pipe server (pipe CommonUtilsPipe) run
+# beside the tests and are stopped when this script ends.
+dotnet build stubs/Servers
+dotnet stubs/Servers/bin/Debug/net10.0/Servers.dll CommonUtilsPipe > "$TEMP/CommonUtilsServers.log" 2>&1 &
+servers=$!
+trap 'kill $servers 2>/dev/null' EXIT
+for _ in $(seq 100); do grep -q Listening "$TEMP/CommonUtilsServers.log" && break; sleep 0.2; done
+grep -q Listening "$TEMP/CommonUtilsServers.log" || { cat "$TEMP/CommonUtilsServers.log"; exit 1; }
 dotnet test tests/CommonUtils.Tests

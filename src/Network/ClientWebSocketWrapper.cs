@@ -18,6 +18,8 @@ namespace CommonUtils.Network
     {
         private bool _disposed = false;
         private ClientWebSocket _clientWebSocket;
+        private ArraySegment<byte> _arraySegment;
+        private Task<WebSocketReceiveResult> _receiving;
 
         private const int NOTIFICATION_TIMEOUT = 30 * 1000; // 30 seconds
         private const int MAX_BUFFER_SIZE = 4 * 1024; // 4k
@@ -36,21 +38,21 @@ namespace CommonUtils.Network
 
         public string GetBuffer(int timeout = NOTIFICATION_TIMEOUT, int maxBufferSize = MAX_BUFFER_SIZE)
         {
-            var buffer = new byte[maxBufferSize];
-            var arraySegment = new ArraySegment<byte>(buffer);
-            WebSocketReceiveResult receiveResult = null;
-
-            Task.Run(async () =>
+            // A receive that outlived an earlier call's timeout is waited on again, not started twice.
+            if (_receiving == null)
             {
-                receiveResult = await _clientWebSocket.ReceiveAsync(arraySegment, CancellationToken.None);
-            }).Wait(timeout);
+                _arraySegment = new ArraySegment<byte>(new byte[maxBufferSize]);
+                _receiving = Task.Run(() => _clientWebSocket.ReceiveAsync(_arraySegment, CancellationToken.None));
+            }
 
-            if (receiveResult == null)
+            if (!_receiving.Wait(timeout))
             {
                 return string.Empty;
             }
 
-            return Encoding.UTF8.GetString(arraySegment.Array, 0, receiveResult.Count);
+            var receiveResult = _receiving.Result;
+            _receiving = null;
+            return Encoding.UTF8.GetString(_arraySegment.Array, 0, receiveResult.Count);
         }
 
         public void Close()

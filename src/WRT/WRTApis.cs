@@ -42,7 +42,7 @@ namespace CommonUtils.WRT
         public ClientWebSocketWrapper RegisterToNotificationChannel()
         {
             var clientWebSocketWrapper = new ClientWebSocketWrapper();
-            clientWebSocketWrapper.ConnectAsync(new Uri(NOTIFICATION_CHANNEL));
+            clientWebSocketWrapper.ConnectAsync(new Uri(NOTIFICATION_CHANNEL)).Wait();
 
             return clientWebSocketWrapper;
         }

@@ -184,10 +184,12 @@ namespace CommonUtils.OsSystem.NamedPipes
         protected virtual async Task WaitForEvents()
         {
             StreamReader sr = new StreamReader(_eventsStream);
-            string line = await sr.ReadLineAsync();
-
-            MessageIn message = JsonSerializer.Deserialize<MessageIn>(line);
-            _action?.Invoke(message);
+            string line;
+            while ((line = await sr.ReadLineAsync()) != null)
+            {
+                MessageIn message = JsonSerializer.Deserialize<MessageIn>(line);
+                _action?.Invoke(message);
+            }
         }
     }
 }
