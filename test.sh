@@ -4,8 +4,9 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 export TEMP="${TEMP:-/tmp}"
-# The pnputil and cfgmgr32 stand-ins keep their driver store and device list under SystemRoot.
+# The stand-ins keep their state (driver store, device list, tasks, packages) under SystemRoot, made anew each run.
 export SystemRoot="$TEMP/CommonUtilsWindows"
+rm -rf "$SystemRoot"
 mkdir -p "$SystemRoot/INF" stubs/bin
 gcc -shared -fPIC -o stubs/bin/cfgmgr32.dll stubs/cfgmgr32.c
 export LD_LIBRARY_PATH="$PWD/stubs/bin${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
