@@ -60,7 +60,7 @@ namespace CommonUtils.OsSystem
 
         public virtual void StartCaptureCrashDumps(string processName, string dumpsPath)
         {
-            using RegistryKey key = Registry.LocalMachine.CreateSubKey(Path.Combine(LOCAL_DUMPS_KEY, processName));
+            using RegistryKey key = Registry.LocalMachine.CreateSubKey(LOCAL_DUMPS_KEY + @"\" + processName);
             key.SetValue("DumpFolder", dumpsPath, RegistryValueKind.ExpandString);
             key.SetValue("DumpType", LOCAL_DUMPS_FULL_DUMP, RegistryValueKind.DWord);
             key.SetValue("DumpCount", LOCAL_DUMPS_COUNT, RegistryValueKind.DWord);
@@ -68,7 +68,7 @@ namespace CommonUtils.OsSystem
 
         public virtual void StopCaptureCrashDumps(string processName)
         {
-            Registry.LocalMachine.DeleteSubKeyTree(Path.Combine(LOCAL_DUMPS_KEY, processName), false);
+            Registry.LocalMachine.DeleteSubKeyTree(LOCAL_DUMPS_KEY + @"\" + processName, false);
         }
 
         /// <summary>
