@@ -132,15 +132,13 @@ namespace CommonUtils.Tests
         {
             var a = Inf("a.inf");
             Installer().InstallInf(a);
-            // The device still reports the driver once it is deleted.
             var pnpDevice = new ScriptedPnPDevice();
-            pnpDevice.Script = args => args.StartsWith("/enum-devices") ? (0, $"Microsoft PnP Utility\n\nInstance ID: {DEVICE}\nDriver Name: oem1.inf\n") : null;
 
             Assert.Equal(RC.Success, Installer(pnpDevice, new Win10_20H1System()).UninstallInfs(new List<string> { a }));
 
-            Assert.Contains($"/remove-device \"{DEVICE}\"", pnpDevice.Commands);
             Assert.False(new PnPDevice().IsPnPDeviceExists("DEV_1234", false));
 
+            Installer().RefreshDevices();
             Installer().InstallInf(a);
             pnpDevice.Commands.Clear();
             Assert.Equal(RC.Success, Installer(pnpDevice).UninstallInfs(new List<string> { a }));

@@ -113,6 +113,15 @@ namespace CommonUtils.OsSystem.PnP
                 else
                 {
                     CommonUtils.OsDebugLog.Logger.Instance.Log(LogLevel.Standard, "Uninstalling INF: " + infFile);
+                    string deviceInstanceName = string.Empty;
+                    Version? osVersion = _osSystem!.GetOSVersion();
+                    CommonUtils.OsDebugLog.Logger.Instance.Log(LogLevel.Standard, $"OS version: {osVersion}");
+                    if (osVersion >= Win10_20H1)
+                    {
+                        // Looked up while the driver is installed: /delete-driver /uninstall unbinds it from the device
+                        deviceInstanceName = GetDeviceInstanceName(fullPath, publishedInfName);
+                    }
+
                     PnPInstallerReturnCodes returnCode = UninstallInf(publishedInfName);
                     if (pnpInstallerReturnCodes != PnPInstallerReturnCodes.RebootRequired && 
                         returnCode == PnPInstallerReturnCodes.RebootRequired)
@@ -132,16 +141,10 @@ namespace CommonUtils.OsSystem.PnP
                         }
                     }
 
-                    string deviceInstanceName = string.Empty;
-                    Version? osVersion = _osSystem!.GetOSVersion();
-                    CommonUtils.OsDebugLog.Logger.Instance.Log(LogLevel.Standard, $"OS version: {osVersion}");
-
                     // pnputil /remove-device is only supported on Windows 10 20H1 and newer
                     // For Windows 10 versions prior to that, the driver will get installed again after the reboot
                     if (osVersion >= Win10_20H1)
                     {
-                        deviceInstanceName = GetDeviceInstanceName(fullPath, publishedInfName);
-
                         if (!string.IsNullOrEmpty(deviceInstanceName))
                         {
                             CommonUtils.OsDebugLog.Logger.Instance.Log(LogLevel.Standard, "Removing device: " + deviceInstanceName);
