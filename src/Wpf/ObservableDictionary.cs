@@ -120,6 +120,11 @@ namespace CommonUtils.Wpf
         /// </summary>
         public virtual void Clear()
         {
+            foreach (var value in _dictionary.Values)
+            {
+                value.PropertyChanged -= OnPropogatedPropertyChangedEvent;
+            }
+
             _dictionary.Clear();
 
             var e = new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Reset);
@@ -221,6 +226,8 @@ namespace CommonUtils.Wpf
         {
             if (_dictionary.TryGetValue(key, out var existTValue))
             {
+                existTValue.PropertyChanged -= OnPropogatedPropertyChangedEvent;
+                value.PropertyChanged += OnPropogatedPropertyChangedEvent;
                 _dictionary[key] = value;
 
                 var e = new NotifyCollectionChangedEventArgs(

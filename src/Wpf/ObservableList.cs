@@ -87,6 +87,11 @@ namespace CommonUtils.Wpf
 
         public virtual void Clear()
         {
+            foreach (var item in _list)
+            {
+                item.PropertyChanged -= OnPropogatedPropertyChangedEvent;
+            }
+
             _list.Clear();
 
             var e = new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Reset);
@@ -190,16 +195,17 @@ namespace CommonUtils.Wpf
 
 
         /// <summary>
-        /// An out-of-range index throws from the indexer before anything changes. The int index,
-        /// not the removed item, is passed to the Remove event as its changed item.
+        /// An out-of-range index throws from the indexer before anything changes. The Remove event
+        /// carries the removed item at its index.
         /// </summary>
         protected virtual void RemoveWithNotificationAt(int index)
         {
-            _list[index].PropertyChanged -= OnPropogatedPropertyChangedEvent;
+            var item = _list[index];
+            item.PropertyChanged -= OnPropogatedPropertyChangedEvent;
 
             _list.RemoveAt(index);
 
-            var e = new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Remove, index);
+            var e = new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Remove, item, index);
             OnCollectionChange(e);
         }
 
@@ -212,6 +218,8 @@ namespace CommonUtils.Wpf
             if (index >= 0 && index < _list.Count)
             {
                 var existItem = _list[index];
+                existItem.PropertyChanged -= OnPropogatedPropertyChangedEvent;
+                item.PropertyChanged += OnPropogatedPropertyChangedEvent;
                 _list[index] = item;
 
                 var e = new NotifyCollectionChangedEventArgs(

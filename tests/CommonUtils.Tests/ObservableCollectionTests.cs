@@ -34,10 +34,12 @@ namespace CommonUtils.Tests
             dictionary.Add("a", first);
             dictionary["a"] = second;
             dictionary["b"] = new Row();
-            first.Change("Name");
+            first.Change("Ignored");
+            second.Change("Name");
             Assert.True(dictionary.Remove("b"));
             Assert.False(dictionary.Remove("b"));
             dictionary.Clear();
+            second.Change("Ignored");
 
             Assert.Equal(new[] { NotifyCollectionChangedAction.Add, NotifyCollectionChangedAction.Replace, NotifyCollectionChangedAction.Add,
                 NotifyCollectionChangedAction.Remove, NotifyCollectionChangedAction.Reset }, actions);
@@ -51,22 +53,29 @@ namespace CommonUtils.Tests
         {
             var list = new ObservableList<Row>();
             var (actions, properties) = Watch(list);
+            NotifyCollectionChangedEventArgs removed = null;
+            list.CollectionChanged += (_, e) => removed = e.Action == NotifyCollectionChangedAction.Remove ? e : removed;
             var first = new Row();
             var second = new Row();
+            var third = new Row();
 
             list.Add(first);
             list.Insert(0, second);
-            list[1] = new Row();
+            list[1] = third;
             list[7] = new Row();
-            second.Change("Name");
+            first.Change("Ignored");
+            third.Change("Name");
             list.RemoveAt(0);
             second.Change("Ignored");
             Assert.False(list.Remove(first));
             list.Clear();
+            third.Change("Ignored");
 
             Assert.Equal(new[] { NotifyCollectionChangedAction.Add, NotifyCollectionChangedAction.Add, NotifyCollectionChangedAction.Replace,
                 NotifyCollectionChangedAction.Add, NotifyCollectionChangedAction.Remove, NotifyCollectionChangedAction.Reset }, actions);
             Assert.Equal(new[] { "Count", "Count", "T", "Count", "Row.Name", "Count", "Count" }, properties);
+            Assert.Same(second, removed.OldItems[0]);
+            Assert.Equal(0, removed.OldStartingIndex);
             Assert.Empty(list);
         }
 
