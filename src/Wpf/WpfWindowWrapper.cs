@@ -1,7 +1,7 @@
 /*
  * Wraps a WPF window to show, hide and close it and to report raw mouse and keyboard input. The
  * native handle is created when the window is assigned, so raw input can be registered against it.
- * The HwndSource that carries the message hook is only taken in Show, so RegisterToInputEvents and
+ * The HwndSource that carries the message hook is taken in Show, so RegisterToInputEvents and
  * UnregisterFromInputEvents need Show to have run first. Once the hook is added, every window
  * message goes to WindowEvent listeners, and raw input messages that read as mouse or keyboard
  * also raise InputEvent with no details attached.
@@ -113,19 +113,18 @@ namespace CommonUtils.Wpf
 
         public virtual void Show(bool wait = false)
         {
+            // Both register and unregister use the hook source taken here, while the window is
+            // open: ShowDialog returns only when the window closes.
+            _hwndSource = (HwndSource)PresentationSource.FromVisual(_window);
+
             if (wait)
             {
-                // ShowDialog returns only when the window closes, so with wait set to true the
-                // source line below runs after that.
                 Window?.ShowDialog();
             }
             else
             {
                 Window?.Show();
             }
-
-            // Both register and unregister use the hook source taken here.
-            _hwndSource = (HwndSource)PresentationSource.FromVisual(_window);
         }
 
 
@@ -176,7 +175,7 @@ namespace CommonUtils.Wpf
 
         /// <summary>
         /// Unhooks WndProc first so no further messages are handled here, then sends a Remove
-        /// registration for the mouse device.
+        /// registration for the mouse and keyboard devices.
         /// </summary>
         public virtual void UnregisterFromInputEvents()
         {
@@ -190,7 +189,16 @@ namespace CommonUtils.Wpf
                 WindowHandle = WindowHandle
             };
 
+            var rawInputKeyboard = new RawInputDevice
+            {
+                UsagePage = HIDUsagePage.Generic,
+                Usage = HIDUsage.Keyboard,
+                Flags = RawInputDeviceFlags.Remove,
+                WindowHandle = WindowHandle
+            };
+
             rawInputDevices.Add(rawInputMouse);
+            rawInputDevices.Add(rawInputKeyboard);
 
             _hwndSource.RemoveHook(WndProc);
             _win32ApiWrapper.RegisterRawInputDevices(rawInputDevices.ToArray(), rawInputDevices.Count);
