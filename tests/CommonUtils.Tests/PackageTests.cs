@@ -102,6 +102,13 @@ namespace CommonUtils.Tests
             Assert.True(SpinWait.SpinUntil(() => winget.IsInstalled("9WZDNCRFJ3TJ"), 10000));
             winget.Uninstall("9WZDNCRFJ3TJ");
 
+            var home = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", _temp.Path);
+            var absent = new WingetWrapper(_osExecute);
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", home);
+            Assert.False(absent.Install("9WZDNCRFJ3TJ", out processId));
+            Assert.Equal(-1, processId);
+
             Assert.True(winget.RunMicrosoftStore());
             Assert.True(winget.RunMicrosoftStore("9WZDNCRFJ3TJ&x"));
             Assert.EndsWith("ms-windows-store:\nms-windows-store://pdp/?productid=9WZDNCRFJ3TJ%26x\n", Read("PowerShell/started.txt"));

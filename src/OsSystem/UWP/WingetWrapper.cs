@@ -35,7 +35,7 @@ namespace CommonUtils.OsSystem.UWP
         {
             Process installProcess;
             _osExecute.Run(WINGET_PATH, $"install {packageId} --source msstore --accept-package-agreements --accept-source-agreements", out installProcess, false);
-            wingetProcessId = installProcess.Id;
+            wingetProcessId = installProcess?.Id ?? -1;
             if (wingetProcessId == -1)
             {
                 return false;
