@@ -145,7 +145,7 @@ namespace CommonUtils.OsFiles
 						array[i] = array[i].Replace(search, replace);
 					}
 				}
-				File.WriteAllLines(filename, array);
+				File.WriteAllText(filename, string.Join("\r\n", array));
 			}
 			catch (Exception e)
 			{

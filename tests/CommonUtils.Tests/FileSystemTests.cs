@@ -41,9 +41,9 @@ namespace CommonUtils.Tests
         public void ReplaceStringInFile_ReplacesInEveryLine()
         {
             using var temp = new TempFolder();
-            var path = temp.File("a.inf", "DriverVer = 1\r\nkeep\r\nDriverVer = 2");
+            var path = temp.File("a.inf", "DriverVer = 1\r\nkeep\r\nDriverVer = 2\r\n");
             Assert.True(_fileSystem.ReplaceStringInFile(path, "DriverVer", "Version"));
-            Assert.Equal(new[] { "Version = 1", "keep", "Version = 2" }, File.ReadAllLines(path));
+            Assert.Equal("Version = 1\r\nkeep\r\nVersion = 2\r\n", File.ReadAllText(path));
             Assert.False(_fileSystem.ReplaceStringInFile(temp.File("missing"), "a", "b"));
         }
 
