@@ -136,6 +136,7 @@ namespace CommonUtils.Tests
 
             Assert.Equal(RC.Success, Installer(pnpDevice, new Win10_20H1System()).UninstallInfs(new List<string> { a }));
 
+            Assert.Contains($"/remove-device \"{DEVICE}\"", pnpDevice.Commands);
             Assert.False(new PnPDevice().IsPnPDeviceExists("DEV_1234", false));
 
             Installer().RefreshDevices();
