@@ -88,11 +88,11 @@ namespace CommonUtils.OsExecute
 
                     proc.OutputDataReceived += new DataReceivedEventHandler((sender, e) =>
                     {
-                        outputArr.Add(e.Data);
+                        lock (outputArr) outputArr.Add(e.Data);
                     });
                     proc.ErrorDataReceived += new DataReceivedEventHandler((sender, e) =>
                     {
-                        outputArr.Add(e.Data);
+                        lock (outputArr) outputArr.Add(e.Data);
                     });
 
                     Logger.Instance.Log(LogLevel.Debug, "Running: \"" + sourceFile + " " + args + "\"");
