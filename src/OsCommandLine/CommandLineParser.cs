@@ -210,7 +210,7 @@ namespace CommonUtils.OsCommandLine
                     temp.Append(" <value>");
                 }
 
-                var tempStr = new string('\0', PARAMS_PLACEHOLDER_SIZE);
+                var tempStr = new string(' ', PARAMS_PLACEHOLDER_SIZE);
                 var tempArr = tempStr.ToCharArray();
                 for (int i = 0; i < temp.Length && i < tempStr.Length; ++i)
                 {
@@ -319,7 +319,7 @@ namespace CommonUtils.OsCommandLine
 
                     if (commandLineParameter is CommandLineValue)
                     {
-                        if (i + 1 < argc && cmdLineArgs[i + 1][0] != '-' && cmdLineArgs[i + 1][0] != '/')
+                        if (i + 1 < argc && cmdLineArgs[i + 1].Length > 0 && cmdLineArgs[i + 1][0] != '-' && cmdLineArgs[i + 1][0] != '/')
                         {
                             var commandLineValue = commandLineParameter as CommandLineValue;
                             if (commandLineValue == null)

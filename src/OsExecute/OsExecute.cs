@@ -120,13 +120,14 @@ namespace CommonUtils.OsExecute
                         Logger.Instance.Log(LogLevel.Debug, "Going To Kill proccess");
 
                         proc.Kill();
+                        proc.WaitForExit(timeout);
 
                         Logger.Instance.Log(LogLevel.Debug, "proccess Killed");
                     }
 
                     Logger.Instance.Log(LogLevel.Debug, "ExitCode = " + proc.ExitCode);
 
-                    output = string.Join("\n", outputArr);
+                    lock (outputArr) output = string.Join("\n", outputArr);
 
                     returnCode = proc.ExitCode;
                 }

@@ -32,8 +32,8 @@ namespace CommonUtils.OsFiles
 
 		public virtual string CalculateSHA384(string filename)
 		{
-			SHA384 sHA = SHA384.Create();
-			FileStream fileStream = File.OpenRead(filename);
+			using SHA384 sHA = SHA384.Create();
+			using FileStream fileStream = File.OpenRead(filename);
 			string result = BitConverter.ToString(sHA.ComputeHash(fileStream)).Replace("-", "").ToLowerInvariant();
 			fileStream.Close();
 			return result;
@@ -157,7 +157,8 @@ namespace CommonUtils.OsFiles
 
 		public string GetProcessFilePath(int processId)
 		{
-			return System.Diagnostics.Process.GetProcessById(processId).MainModule.FileName;
+			using System.Diagnostics.Process process = System.Diagnostics.Process.GetProcessById(processId);
+			return process.MainModule.FileName;
 		}
 
 		/// <summary>

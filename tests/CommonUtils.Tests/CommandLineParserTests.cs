@@ -56,6 +56,7 @@ namespace CommonUtils.Tests
             Assert.Equal(RC.SUCCESS, NewParser().Parse(new[] { "-unknown", "-h" }, true));
             Assert.Equal(RC.ERROR_PARSING, NewParser().Parse(new[] { "-inf" }));
             Assert.Equal(RC.ERROR_PARSING, NewParser().Parse(new[] { "-inf", "-h" }));
+            Assert.Equal(RC.ERROR_PARSING, NewParser().Parse(new[] { "-inf", "" }));
         }
 
         [Fact]

@@ -131,6 +131,7 @@ namespace CommonUtils.OsFiles.XmlDocumentWrapper
 		public virtual void Save(string fileName, string targetNamespace, string schemaFile)
 		{
 			_xmlDoc.Schemas.Add(targetNamespace, schemaFile);
+			_xmlDoc.Validate(null);
 			_xmlDoc.Save(fileName);
 		}
 
