@@ -63,24 +63,29 @@ namespace CommonUtils.WRT
             // exists when the service reports completion.
             var clientWebSocketWrapper = RegisterToNotificationChannel();
 
-            var api = "http://localhost:8082/api/wrt/commands/dump";
-            SendGetCommand(api);
-
-            var wrtNotification = GetWRTNotification(ref clientWebSocketWrapper, DUMP_NOTIFICATION_MESSAGE, DUMP_NOTIFICATION_DATA_PREFIX);
-
-            if (wrtNotification == null)
+            try
             {
-                throw new ArgumentNullException(nameof(wrtNotification));
+                var api = "http://localhost:8082/api/wrt/commands/dump";
+                SendGetCommand(api);
+
+                var wrtNotification = GetWRTNotification(ref clientWebSocketWrapper, DUMP_NOTIFICATION_MESSAGE, DUMP_NOTIFICATION_DATA_PREFIX);
+
+                if (wrtNotification == null)
+                {
+                    throw new ArgumentNullException(nameof(wrtNotification));
+                }
+
+                // Cutting by the prefix length is sound because GetWRTNotification only returns data
+                // that starts with that prefix. Example: data made of the prefix followed by a folder
+                // path yields just the path.
+                var filesFolder = wrtNotification.Data.Substring(DUMP_NOTIFICATION_DATA_PREFIX.Length);
+
+                return filesFolder;
             }
-
-            // Cutting by the prefix length is sound because GetWRTNotification only returns data
-            // that starts with that prefix. Example: data made of the prefix followed by a folder
-            // path yields just the path.
-            var filesFolder = wrtNotification.Data.Substring(DUMP_NOTIFICATION_DATA_PREFIX.Length);
-
-            UnregisterFromNotificationChannel(ref clientWebSocketWrapper);
-
-            return filesFolder;
+            finally
+            {
+                UnregisterFromNotificationChannel(ref clientWebSocketWrapper);
+            }
         }
 
         /// <summary>
@@ -131,7 +136,7 @@ namespace CommonUtils.WRT
 
         private string SendGetCommand(string api)
         {
-            var httpClient = new HttpClient();
+            using var httpClient = new HttpClient();
             HttpResponseMessage response = null;
             // Task.Run plus Wait keeps the method synchronous while the awaits continue on the
             // thread pool rather than the caller's context; failures surface wrapped in
@@ -167,7 +172,7 @@ namespace CommonUtils.WRT
         /// </summary>
         private string SendPostCommand(string api, Tuple<string, string>[] arguments)
         {
-            var httpClient = new HttpClient();
+            using var httpClient = new HttpClient();
             HttpResponseMessage response = null;
 
             var jsonContent = JsonSerializer.Serialize(GetJsonContent(arguments));

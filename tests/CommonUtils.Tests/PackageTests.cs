@@ -60,6 +60,7 @@ namespace CommonUtils.Tests
             {
                 Assert.True(appInstaller.Install(app, perMachine, true));
                 Assert.True(appInstaller.IsAppInstalled("Example.App", perMachine));
+                Assert.True(appInstaller.IsAppInstalled("Example.Runtime", perMachine));
                 var fullName = appInstaller.GetPackageFullName("Example.App", perMachine);
                 Assert.Matches(@"^Example\.App_1\.2\.3\.4_x64__[0-9a-z]{13}$", fullName);
                 Assert.Equal(new Version(1, 2, 3, 4), appInstaller.GetAppVersion("Example.App", perMachine));

@@ -173,9 +173,10 @@ namespace CommonUtils.Tests
         [Fact]
         public void IsPnPDeviceExists_CountsIntelDevicesPresentOrAll()
         {
-            Assert.True(new PnPDevice().IsPnPDeviceExists("DEV_1234", true));
-            Assert.False(new PnPDevice().IsPnPDeviceExists("DEV_9999", true));
-            Assert.True(new PnPDevice().IsPnPDeviceExists("DEV_9999", false));
+            var pnpDevice = new PnPDevice();
+            Assert.True(pnpDevice.IsPnPDeviceExists("DEV_1234", true));
+            Assert.False(pnpDevice.IsPnPDeviceExists("DEV_9999", true));
+            Assert.True(pnpDevice.IsPnPDeviceExists("DEV_9999", false));
             Assert.False(new PnPDevice().IsPnPDeviceExists("VEN_10EC", true));
         }
 
@@ -215,7 +216,7 @@ namespace CommonUtils.Tests
             {
                 Script = args => (0, args.StartsWith("/enum-drivers")
                     ? "Microsoft-PnP-Hilfsprogramm\n\nVeröffentlichter Name:  oem1.inf\n"
-                    : $"Microsoft-PnP-Hilfsprogramm\n\nInstanz-ID:  OTHER\\1\nTreibername:  oem7.inf\n\nInstanz-ID:  {DEVICE}\nTreibername:  oem1.inf\n")
+                    : $"Microsoft-PnP-Hilfsprogramm\n\nInstanz-ID:  OTHER\\1\nTreibername:  oem7.inf\n\nInstanz-ID:  OTHER\\2\n\nInstanz-ID:  {DEVICE}\nTreibername:  oem1.inf\n")
             };
             var executor = new PnPUtilExecutorForWin11_23H2OrEarlier(german);
 

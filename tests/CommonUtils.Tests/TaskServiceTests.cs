@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Globalization;
 using System.Text;
 using CommonUtils.OsSystem.TaskScheduler;
 using CommonUtils.OsSystem.TaskScheduler.Actions;
@@ -102,21 +103,24 @@ namespace CommonUtils.Tests
         {
             var osExecute = new RecordingOsExecute();
             var taskService = new TaskService(osExecute);
-            var settings = new TaskSettings { AllowStartIfOnBatteries = true, Hidden = true, Priority = 4, ExecutionTimeLimit = TimeSpan.FromHours(2), DeleteExpiredTaskAfter = TimeSpan.Zero };
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("fi-FI");
+            var settings = new TaskSettings { AllowStartIfOnBatteries = true, Hidden = true, Priority = 4, ExecutionTimeLimit = TimeSpan.FromHours(2), DeleteExpiredTaskAfter = TimeSpan.Zero, RestartInterval = 5 };
 
             taskService.AddTask(Task("A 'quoted' name", new WeeklyTrigger { Interval = 3, DaysOfWeek = new[] { DaysOfTheWeek.Sunday, DaysOfTheWeek.Saturday } },
                 new TaskPrincipal { UserId = "it's me", RunLevel = RunLevelType.Limited }, settings), true);
 
             Assert.Equal("$action = New-ScheduledTaskAction -Execute 'C:\\Program Files\\Tool\\tool.exe' -Argument '-run it''s' -WorkingDirectory 'C:\\Temp';" +
-                $"$trigger = New-ScheduledTaskTrigger -Weekly -At '{START}' -WeeksInterval 3 -DaysOfWeek Sunday,Saturday;" +
-                "$settings = New-ScheduledTaskSettingsSet -AllowStartIfOnBatteries -DeleteExpiredTaskAfter 00:00:00 -ExecutionTimeLimit 02:00:00 -Hidden -Priority 4;" +
+                "$trigger = New-ScheduledTaskTrigger -Weekly -At '2026-12-18T10:00:00' -WeeksInterval 3 -DaysOfWeek Sunday,Saturday;" +
+                "$settings = New-ScheduledTaskSettingsSet -AllowStartIfOnBatteries -DeleteExpiredTaskAfter 00:00:00 -ExecutionTimeLimit 02:00:00 -Hidden -Priority 4 -RestartInterval 00:05:00;" +
                 "$principal = New-ScheduledTaskPrincipal -UserId 'it''s me' -RunLevel Limited;" +
                 "$task = New-ScheduledTask -Action $action -Trigger $trigger -Settings $settings -Principal $principal;" +
                 "$task.Author = 'Intel Corporation';$task.Triggers[0].EndBoundary = '2026-12-19T10:00:00';" +
                 "Register-ScheduledTask -TaskName 'A ''quoted'' name' -TaskPath '\\Intel\\' -InputObject $task -Force", osExecute.Command);
+            CultureInfo.CurrentCulture = culture;
 
             taskService.AddTask(Task("t", new TimeTrigger()));
-            Assert.Contains($"$trigger = New-ScheduledTaskTrigger -Once -At '{START}';$trigger;$settings = New-ScheduledTaskSettingsSet;$task =", osExecute.Command);
+            Assert.Contains("$trigger = New-ScheduledTaskTrigger -Once -At '2026-12-18T10:00:00';$trigger;$settings = New-ScheduledTaskSettingsSet;$task =", osExecute.Command);
             taskService.AddTask(Task("t", new LogonTrigger { User = "\u2019x" }));
             Assert.Contains("-AtLogOn -User '\u2019\u2019x';", osExecute.Command);
             taskService.DeleteTask("it's", "\\a'b\\");

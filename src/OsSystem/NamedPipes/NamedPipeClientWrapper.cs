@@ -78,6 +78,7 @@ namespace CommonUtils.OsSystem.NamedPipes
             _action = null;
             _eventsStream?.Dispose();
             _sessionStream?.Dispose();
+            _connectionStream?.Dispose();
             IsStarted = false;
         }
 

@@ -18,6 +18,7 @@ namespace CommonUtils.OsSystem.PnP
         // Constants
         public static readonly char[] WHITESPACE_CHARS = new[] { ' ', '\t', '\n', '\r', '\f', '\v' };
         private string[] _pnpDevices;
+        private bool _pnpDevicesPresent;
         private PnPUtilExecutor _executor;
 
         // See Win32 CM_Get_Device_ID_List
@@ -46,9 +47,10 @@ namespace CommonUtils.OsSystem.PnP
 
         public virtual bool IsPnPDeviceExists(string pnpDevice, bool presentDevices)
         {
-            if (_pnpDevices.Length == 0)
+            if (_pnpDevices.Length == 0 || _pnpDevicesPresent != presentDevices)
             {
                 _pnpDevices = GetPnPDevices(presentDevices);
+                _pnpDevicesPresent = presentDevices;
             }
 
             foreach (string device in _pnpDevices)

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 
 using CommonUtils.OsDebugLog;
 using CommonUtils.OsExecute;
@@ -313,8 +314,7 @@ namespace CommonUtils.OsSystem.PnP
                 // If it is then we plan to remove it as part of uninstallation process.
                 if (!string.IsNullOrEmpty(oemInCatalogFile) &&
                     !string.IsNullOrEmpty(oemInfClassGuid) &&
-                    installedInfsCatalogFiles.Contains(oemInCatalogFile) &&
-                    installedInfsClassGuids.Contains(oemInfClassGuid))
+                    installedInfsCatalogFiles.Where((catalogFile, i) => catalogFile == oemInCatalogFile && installedInfsClassGuids[i] == oemInfClassGuid).Any())
                 {
                     relatedInfFiles.Add(Path.GetFileName(oemInfFile));
                 }

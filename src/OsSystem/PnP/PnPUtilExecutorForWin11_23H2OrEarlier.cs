@@ -142,14 +142,14 @@ namespace CommonUtils.OsSystem.PnP
 
                 string instanceIdCandidate = pnputilEnumeratedDevices[i].Substring(enumKeys.ENUM_INSTANCE_ID.Length).Trim(PnPDevice.WHITESPACE_CHARS);
 
-                for (; i < pnputilEnumeratedDevices.Length; i++)
+                for (int j = i + 1; j < pnputilEnumeratedDevices.Length && !pnputilEnumeratedDevices[j].StartsWith(enumKeys.ENUM_INSTANCE_ID); j++)
                 {
-                    if (!pnputilEnumeratedDevices[i].StartsWith(enumKeys.ENUM_DRIVER_NAME))
+                    if (!pnputilEnumeratedDevices[j].StartsWith(enumKeys.ENUM_DRIVER_NAME))
                     {
                         continue;
                     }
 
-                    string driverNameCandidate = pnputilEnumeratedDevices[i].Substring(enumKeys.ENUM_DRIVER_NAME.Length).Trim(PnPDevice.WHITESPACE_CHARS);
+                    string driverNameCandidate = pnputilEnumeratedDevices[j].Substring(enumKeys.ENUM_DRIVER_NAME.Length).Trim(PnPDevice.WHITESPACE_CHARS);
                     if (driverNameCandidate != publishedInfName)
                     {
                         break;

@@ -92,13 +92,13 @@ namespace CommonUtils.OsSystem.TaskScheduler
             var cmd = @"$trigger = New-ScheduledTaskTrigger";
             if (taskTrigger is TimeTrigger)
             {
-                cmd += $" -Once -At '{taskTrigger.Start}';${CMD_PARAM_TRIGGER}";
+                cmd += $" -Once -At '{taskTrigger.Start:s}';${CMD_PARAM_TRIGGER}";
             } else if (taskTrigger is DailyTrigger dailyTrigger)
             {
-                cmd += $" -Daily -At '{dailyTrigger.Start}' -DaysInterval {dailyTrigger.Interval}";
+                cmd += $" -Daily -At '{dailyTrigger.Start:s}' -DaysInterval {dailyTrigger.Interval}";
             } else if (taskTrigger is WeeklyTrigger weeklyTrigger)
             {
-                cmd += $" -Weekly -At '{weeklyTrigger.Start}' -WeeksInterval {weeklyTrigger.Interval}"
+                cmd += $" -Weekly -At '{weeklyTrigger.Start:s}' -WeeksInterval {weeklyTrigger.Interval}"
                     + $" -DaysOfWeek {string.Join(",", weeklyTrigger.DaysOfWeek)}";
             } else if (taskTrigger is StartupTrigger)
             {
@@ -197,7 +197,7 @@ namespace CommonUtils.OsSystem.TaskScheduler
             }
             if (taskSettings.RestartInterval != null)
             {
-                cmd += $" -RestartInterval {taskSettings.RestartInterval}";
+                cmd += $" -RestartInterval {TimeSpan.FromMinutes(taskSettings.RestartInterval.Value)}";
             }
             if (taskSettings.RestartOnIdle)
             {
@@ -234,7 +234,7 @@ namespace CommonUtils.OsSystem.TaskScheduler
             if (taskDefinition.TaskSettings.DeleteExpiredTaskAfter != null)
             {
                 // In PowerShell, a DateTime object is implicitly converted to a string using the ToString method.
-                registrationInfoCmd += $";${CMD_PARAM_TASK}.Triggers[0].EndBoundary = '{taskDefinition.TaskTrigger.End:yyyy-MM-dd'T'HH:mm:ss}'";
+                registrationInfoCmd += $";${CMD_PARAM_TASK}.Triggers[0].EndBoundary = '{taskDefinition.TaskTrigger.End:s}'";
             }
             registrationInfoCmd += $";Register-ScheduledTask -TaskName '{StringUtils.EscapeSingleQuotedString(taskDefinition.TaskRegistrationInfo.Name)}' -TaskPath '{StringUtils.EscapeSingleQuotedString(taskDefinition.TaskRegistrationInfo.Location)}' -InputObject $task";
             if (force)

@@ -54,7 +54,7 @@ namespace CommonUtils.OsSystem.UWP
                     {
                         _logger.Log(LogLevel.Standard, $"Installing dependency: {dependencyFile}");
                         string dependencyFileEscaped = StringUtils.EscapeSingleQuotedString(dependencyFile);
-                        errorCode = _osExecute.RunPowershell($"Add-AppxPackage -Path '{dependencyFileEscaped}'", out output);
+                        errorCode = _osExecute.RunPowershell(perMachine ? $"Add-AppxProvisionedPackage -Online -SkipLicense -PackagePath '{dependencyFileEscaped}'" : $"Add-AppxPackage -Path '{dependencyFileEscaped}'", out output);
                         if (errorCode != 0)
                         {
                             _logger.Log(LogLevel.Error, $"Dependency install failed for {dependencyFile}, error code: {errorCode}, output: {output}");
