@@ -1,7 +1,7 @@
 /*
  * Lets a RichTextBox document be set through data binding. The hiding Document property is backed
  * by a dependency property, and its change callback copies each new value into the base control's
- * own Document.
+ * own Document, which takes an empty document in place of null.
  */
 using System.Windows;
 using System.Windows.Controls;
@@ -26,7 +26,7 @@ namespace CommonUtils.Wpf
         /// </summary>
         private static void OnDocumentChanged(DependencyObject dependencyObject, DependencyPropertyChangedEventArgs e)
         {
-            (dependencyObject as RichTextBox).Document = e.NewValue as FlowDocument;
+            (dependencyObject as RichTextBox).Document = e.NewValue as FlowDocument ?? new FlowDocument();
         }
     }
 }

@@ -177,14 +177,14 @@ namespace CommonUtils.Wpf
 
 
         /// <summary>
-        /// Subscribes to the value's changes first, then stores it and raises Add with the
-        /// key/value pair as the changed item.
+        /// Stores the value first, so a key already present throws before anything is subscribed,
+        /// then subscribes to its changes and raises Add with the key/value pair as the changed item.
         /// </summary>
         protected virtual void AddWithNotification(TKey key, TValue value)
         {
-            value.PropertyChanged += OnPropogatedPropertyChangedEvent;
-
             _dictionary.Add(key, value);
+
+            value.PropertyChanged += OnPropogatedPropertyChangedEvent;
 
             var e = new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Add, new KeyValuePair<TKey, TValue>(key, value));
             OnCollectionChange(e);

@@ -159,8 +159,7 @@ namespace CommonUtils.Wpf
 
 
         /// <summary>
-        /// Inserts at the given index but raises Add without a position, so listeners receive the
-        /// item and not where it went.
+        /// Inserts at the given index and raises Add with the item at that index.
         /// </summary>
         protected virtual void AddWithNotification(int index, T item)
         {
@@ -168,7 +167,7 @@ namespace CommonUtils.Wpf
 
             _list.Insert(index, item);
 
-            var e = new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Add, item);
+            var e = new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Add, item, index);
             OnCollectionChange(e);
         }
 

@@ -2,9 +2,10 @@
  * Wraps a WPF window to show, hide and close it and to report raw mouse and keyboard input. The
  * native handle is created when the window is assigned, so raw input can be registered against it.
  * The HwndSource that carries the message hook is taken in Show, so RegisterToInputEvents and
- * UnregisterFromInputEvents need Show to have run first. Once the hook is added, every window
- * message goes to WindowEvent listeners, and raw input messages that read as mouse or keyboard
- * also raise InputEvent with no details attached.
+ * UnregisterFromInputEvents need Show to have run first; once the window has closed, that source is
+ * disposed with its hooks, and unregistering and disposing skip the removal. Once the hook is
+ * added, every window message goes to WindowEvent listeners, and raw input messages that read as
+ * mouse or keyboard also raise InputEvent with no details attached.
  */
 using CommonUtils.Utils;
 using CommonUtils.Win32Api;
@@ -200,7 +201,7 @@ namespace CommonUtils.Wpf
             rawInputDevices.Add(rawInputMouse);
             rawInputDevices.Add(rawInputKeyboard);
 
-            _hwndSource.RemoveHook(WndProc);
+            if (!_hwndSource.IsDisposed) _hwndSource.RemoveHook(WndProc);
             _win32ApiWrapper.RegisterRawInputDevices(rawInputDevices.ToArray(), rawInputDevices.Count);
         }
 
@@ -213,7 +214,7 @@ namespace CommonUtils.Wpf
 
         protected virtual void OnDisposing()
         {
-            _hwndSource.RemoveHook(WndProc);
+            if (_hwndSource?.IsDisposed == false) _hwndSource.RemoveHook(WndProc);
             Close();
             _window = null;
             WindowHandle = IntPtr.Zero;
