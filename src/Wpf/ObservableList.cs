@@ -159,13 +159,14 @@ namespace CommonUtils.Wpf
 
 
         /// <summary>
-        /// Inserts at the given index and raises Add with the item at that index.
+        /// Inserts at the given index first, so an index out of range throws before anything is
+        /// subscribed, then subscribes to the item and raises Add with the item at that index.
         /// </summary>
         protected virtual void AddWithNotification(int index, T item)
         {
-            item.PropertyChanged += OnPropogatedPropertyChangedEvent;
-
             _list.Insert(index, item);
+
+            item.PropertyChanged += OnPropogatedPropertyChangedEvent;
 
             var e = new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Add, item, index);
             OnCollectionChange(e);
