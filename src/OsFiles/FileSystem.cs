@@ -11,30 +11,30 @@ using System.Security.Cryptography.X509Certificates;
 
 namespace CommonUtils.OsFiles
 {
-	public class FileSystem : CommonUtils.OsFiles.IFileSystem
+	public class FileSystem : IFileSystem
 	{
-		private CommonUtils.OsFiles.IDirectoryInfoWrapper _directoryInfoWrapper;
+		private IDirectoryInfoWrapper _directoryInfoWrapper;
 
 		public virtual string PublishedINFsPath {
 			get {
-				string text = Environment.GetEnvironmentVariable("SystemRoot");
-				if (text == null) {
+				string systemRoot = Environment.GetEnvironmentVariable("SystemRoot");
+				if (systemRoot == null) {
 					return null;
 				}
-				return Path.Combine(text, "INF");
+				return Path.Combine(systemRoot, "INF");
 			}
 		}
 
-		public FileSystem(CommonUtils.OsFiles.IDirectoryInfoWrapper directoryInfoWrapper)
+		public FileSystem(IDirectoryInfoWrapper directoryInfoWrapper)
 		{
 			_directoryInfoWrapper = directoryInfoWrapper;
 		}
 
 		public virtual string CalculateSHA384(string filename)
 		{
-			using SHA384 sHA = SHA384.Create();
+			using SHA384 sha384 = SHA384.Create();
 			using FileStream fileStream = File.OpenRead(filename);
-			string result = BitConverter.ToString(sHA.ComputeHash(fileStream)).Replace("-", "").ToLowerInvariant();
+			string result = BitConverter.ToString(sha384.ComputeHash(fileStream)).Replace("-", "").ToLowerInvariant();
 			fileStream.Close();
 			return result;
 		}
@@ -74,11 +74,10 @@ namespace CommonUtils.OsFiles
 			}
 			if (copySubDirs)
 			{
-				DirectoryInfo[] array = directories;
-				foreach (DirectoryInfo directoryInfo in array)
+				foreach (DirectoryInfo directoryInfo in directories)
 				{
-					string destDirName2 = Path.Combine(destDirName, directoryInfo.Name);
-					DirectoryCopy(directoryInfo.FullName, destDirName2, copySubDirs);
+					string destSubDirName = Path.Combine(destDirName, directoryInfo.Name);
+					DirectoryCopy(directoryInfo.FullName, destSubDirName, copySubDirs);
 				}
 			}
 		}
@@ -137,15 +136,15 @@ namespace CommonUtils.OsFiles
 		{
 			try
 			{
-				string[] array = Regex.Split(File.ReadAllText(filename), "\r\n");
-				for (int i = 0; i < array.Length; i++)
+				string[] lines = Regex.Split(File.ReadAllText(filename), "\r\n");
+				for (int i = 0; i < lines.Length; i++)
 				{
-					if (array[i].Contains(search))
+					if (lines[i].Contains(search))
 					{
-						array[i] = array[i].Replace(search, replace);
+						lines[i] = lines[i].Replace(search, replace);
 					}
 				}
-				File.WriteAllText(filename, string.Join("\r\n", array));
+				File.WriteAllText(filename, string.Join("\r\n", lines));
 			}
 			catch (Exception e)
 			{

@@ -5,7 +5,7 @@ using System.Xml.Linq;
 
 namespace CommonUtils.OsFiles.XmlDocumentWrapper
 {
-	public class XmlDocumentWrapper : CommonUtils.OsFiles.XmlDocumentWrapper.IXmlDocumentWrapper
+	public class XmlDocumentWrapper : IXmlDocumentWrapper
 	{
 		private XmlDocument _xmlDoc;
 
@@ -167,8 +167,8 @@ namespace CommonUtils.OsFiles.XmlDocumentWrapper
 
 		public static string GetXmlElementName(string xmlPath)
 		{
-			string[] array = xmlPath.Split(new string[1] { XML_NAMESPACE_PREFIX }, StringSplitOptions.RemoveEmptyEntries);
-			return array[array.Length - 1];
+			string[] pathElements = xmlPath.Split(new string[1] { XML_NAMESPACE_PREFIX }, StringSplitOptions.RemoveEmptyEntries);
+			return pathElements[pathElements.Length - 1];
 		}
 	}
 }

@@ -2,14 +2,14 @@ using System.Xml;
 
 namespace CommonUtils.OsFiles.XmlDocumentWrapper
 {
-	public class XmlDocumentWrapperProvider : CommonUtils.OsFiles.XmlDocumentWrapper.IXmlDocumentWrapperProvider
+	public class XmlDocumentWrapperProvider : IXmlDocumentWrapperProvider
 	{
-		public virtual OsFiles.XmlDocumentWrapper.IXmlDocumentWrapper GetXmlDocumentWrapper()
+		public virtual IXmlDocumentWrapper GetXmlDocumentWrapper()
 		{
 			return new XmlDocumentWrapper();
 		}
 
-		public virtual OsFiles.XmlDocumentWrapper.IXmlDocumentWrapper GetXmlDocumentWrapper(XmlNameTable xmlNameTable)
+		public virtual IXmlDocumentWrapper GetXmlDocumentWrapper(XmlNameTable xmlNameTable)
 		{
 			return new XmlDocumentWrapper(xmlNameTable);
 		}
