@@ -99,8 +99,7 @@ namespace CommonUtils.OsSystem.PnP
             var classGuid = GetValueFromINF(path, CLASS_GUID1);
             if (string.IsNullOrEmpty(classGuid))
             {
-                var alternativeClassGuid = GetValueFromINF(path, CLASS_GUID2);
-                classGuid = alternativeClassGuid;
+                classGuid = GetValueFromINF(path, CLASS_GUID2);
             }
 
             return classGuid;
@@ -121,7 +120,6 @@ namespace CommonUtils.OsSystem.PnP
                 var cplStyleLine = infStyleLine.TrimStart(WHITESPACE_CHARS);
                 if (cplStyleLine.StartsWith(DRIVER_VER))
                 {
-                    int equalIndex = cplStyleLine.IndexOf('=');
                     var assign = cplStyleLine.Split('=');
                     if (assign.Length < 2)
                     {
@@ -166,7 +164,6 @@ namespace CommonUtils.OsSystem.PnP
                 if (cplStyleLine.StartsWith(key) ||
                     (altKey != string.Empty && cplStyleLine.StartsWith(altKey)))
                 {
-                    int equalIndex = cplStyleLine.IndexOf('=');
                     var assign = cplStyleLine.Split('=');
                     if (assign.Length < 2)
                     {

@@ -29,10 +29,10 @@ namespace CommonUtils.OsSystem.PnP
         {
             var pnpInstallerReturnCodes = PnPInstallerReturnCodes.Success;
 
-            CommonUtils.OsDebugLog.Logger.Instance.Log(LogLevel.Verbose, "Installing INFs...");
+            Logger.Instance.Log(LogLevel.Verbose, "Installing INFs...");
             foreach (var infFile in infFiles)
             {
-                CommonUtils.OsDebugLog.Logger.Instance.Log(LogLevel.Standard, "Installing the INF: " + infFile);
+                Logger.Instance.Log(LogLevel.Standard, "Installing the INF: " + infFile);
                 string fullPath = Path.Combine(Directory.GetCurrentDirectory(), infFile);
                 PnPInstallerReturnCodes returnCode = InstallInf(fullPath);
 
@@ -49,13 +49,13 @@ namespace CommonUtils.OsSystem.PnP
                         case PnPInstallerReturnCodes.RebootRequired:
                             break;
                         default:
-                            CommonUtils.OsDebugLog.Logger.Instance.Log(LogLevel.Error, "Failed to install INF: " + fullPath);
+                            Logger.Instance.Log(LogLevel.Error, "Failed to install INF: " + fullPath);
                             return returnCode;
                     }
                 }
             }
 
-            CommonUtils.OsDebugLog.Logger.Instance.Log(LogLevel.Verbose, "Finished installing INFs");
+            Logger.Instance.Log(LogLevel.Verbose, "Finished installing INFs");
 
             return pnpInstallerReturnCodes;
         }
@@ -67,7 +67,7 @@ namespace CommonUtils.OsSystem.PnP
             string pnpUtilResult;
 
             exitCode = _pnpDevice!.RunPnPUtil("/add-driver \"" + infPath + "\" /install", out pnpUtilResult);
-            CommonUtils.OsDebugLog.Logger.Instance.Log(LogLevel.Standard, "\n" + pnpUtilResult);
+            Logger.Instance.Log(LogLevel.Standard, "\n" + pnpUtilResult);
 
             // Try to return pnputil 21H1 and headers codes.
             if (exitCode == 0x103)
@@ -88,7 +88,7 @@ namespace CommonUtils.OsSystem.PnP
                     // Success, but reboot is required
                     break;
                 default:
-                    CommonUtils.OsDebugLog.Logger.Instance.Log(LogLevel.Error, string.Format("Failed to install INF {0}, error code: {1}", infPath, exitCode));
+                    Logger.Instance.Log(LogLevel.Error, string.Format("Failed to install INF {0}, error code: {1}", infPath, exitCode));
                     pnpInstallerReturnCodes = PnPInstallerReturnCodes.Error;
                     break;
             }
@@ -100,23 +100,23 @@ namespace CommonUtils.OsSystem.PnP
         {
             var pnpInstallerReturnCodes = PnPInstallerReturnCodes.Success;
 
-            CommonUtils.OsDebugLog.Logger.Instance.Log(LogLevel.Verbose, "Uninstalling INFs...");
+            Logger.Instance.Log(LogLevel.Verbose, "Uninstalling INFs...");
             foreach (var infFile in infFiles)
             {
-                CommonUtils.OsDebugLog.Logger.Instance.Log(LogLevel.Standard, "Uninstalling the INF: " + infFile);
+                Logger.Instance.Log(LogLevel.Standard, "Uninstalling the INF: " + infFile);
 
                 string fullPath = Path.Combine(Directory.GetCurrentDirectory(), infFile);
                 string publishedInfName = _pnpDevice.GetPublishedInfName(fullPath);
                 if (string.IsNullOrEmpty(publishedInfName))
                 {
-                    CommonUtils.OsDebugLog.Logger.Instance.Log(LogLevel.Standard, "Could not find published INF name for INF: " + infFile);
+                    Logger.Instance.Log(LogLevel.Standard, "Could not find published INF name for INF: " + infFile);
                 }
                 else
                 {
-                    CommonUtils.OsDebugLog.Logger.Instance.Log(LogLevel.Standard, "Uninstalling INF: " + infFile);
+                    Logger.Instance.Log(LogLevel.Standard, "Uninstalling INF: " + infFile);
                     string deviceInstanceName = string.Empty;
                     Version? osVersion = _osSystem!.GetOSVersion();
-                    CommonUtils.OsDebugLog.Logger.Instance.Log(LogLevel.Standard, $"OS version: {osVersion}");
+                    Logger.Instance.Log(LogLevel.Standard, $"OS version: {osVersion}");
                     if (osVersion >= Win10_20H1)
                     {
                         // Looked up while the driver is installed: /delete-driver /uninstall unbinds it from the device
@@ -137,7 +137,7 @@ namespace CommonUtils.OsSystem.PnP
                             case PnPInstallerReturnCodes.RebootRequired:
                                 break;
                             default:
-                                CommonUtils.OsDebugLog.Logger.Instance.Log(LogLevel.Error, "Failed to uninstall INF: " + fullPath);
+                                Logger.Instance.Log(LogLevel.Error, "Failed to uninstall INF: " + fullPath);
                                 return returnCode;
                         }
                     }
@@ -148,7 +148,7 @@ namespace CommonUtils.OsSystem.PnP
                     {
                         if (!string.IsNullOrEmpty(deviceInstanceName))
                         {
-                            CommonUtils.OsDebugLog.Logger.Instance.Log(LogLevel.Standard, "Removing device: " + deviceInstanceName);
+                            Logger.Instance.Log(LogLevel.Standard, "Removing device: " + deviceInstanceName);
                             returnCode = RemoveDevice(deviceInstanceName);
                             if (pnpInstallerReturnCodes != PnPInstallerReturnCodes.RebootRequired && 
                                 returnCode == PnPInstallerReturnCodes.RebootRequired)
@@ -163,7 +163,7 @@ namespace CommonUtils.OsSystem.PnP
                                     case PnPInstallerReturnCodes.RebootRequired:
                                         break;
                                     default:
-                                        CommonUtils.OsDebugLog.Logger.Instance.Log(LogLevel.Error, "Failed to remove device");
+                                        Logger.Instance.Log(LogLevel.Error, "Failed to remove device");
                                         return returnCode;
                                 }
                             }
@@ -172,7 +172,7 @@ namespace CommonUtils.OsSystem.PnP
                 }
             }
 
-            CommonUtils.OsDebugLog.Logger.Instance.Log(LogLevel.Verbose, "Finished uninstalling INFs");
+            Logger.Instance.Log(LogLevel.Verbose, "Finished uninstalling INFs");
 
             return pnpInstallerReturnCodes;
         }
@@ -184,7 +184,7 @@ namespace CommonUtils.OsSystem.PnP
             string pnpUtilResult;
 
             exitCode = _pnpDevice.RunPnPUtil("/delete-driver \"" + publishedInfName + "\" /uninstall", out pnpUtilResult);
-            CommonUtils.OsDebugLog.Logger.Instance.Log(LogLevel.Standard, "\n" + pnpUtilResult);
+            Logger.Instance.Log(LogLevel.Standard, "\n" + pnpUtilResult);
 
             if (exitCode == 0x103)
             {
@@ -207,7 +207,7 @@ namespace CommonUtils.OsSystem.PnP
                     // Success, but reboot is required
                     break;
                 default:
-                    CommonUtils.OsDebugLog.Logger.Instance.Log(LogLevel.Error, string.Format("Failed to uninstall INF {0}, error code: {1}", publishedInfName, exitCode));
+                    Logger.Instance.Log(LogLevel.Error, string.Format("Failed to uninstall INF {0}, error code: {1}", publishedInfName, exitCode));
                     pnpInstallerReturnCodes = PnPInstallerReturnCodes.Error;
                     break;
             }
@@ -240,7 +240,7 @@ namespace CommonUtils.OsSystem.PnP
                     // Success, but reboot is required
                     break;
                 default:
-                    CommonUtils.OsDebugLog.Logger.Instance.Log(LogLevel.Error, string.Format("Failed to remove device {0}, error code: {1}", deviceInstanceName, exitCode));
+                    Logger.Instance.Log(LogLevel.Error, string.Format("Failed to remove device {0}, error code: {1}", deviceInstanceName, exitCode));
                     pnpInstallerReturnCodes = PnPInstallerReturnCodes.Error;
                     break;
             }
@@ -273,7 +273,7 @@ namespace CommonUtils.OsSystem.PnP
                     // Success, but reboot is required
                     break;
                 default:
-                    CommonUtils.OsDebugLog.Logger.Instance.Log(LogLevel.Error, string.Format("Failed to refresh devices, error code: {0}", exitCode));
+                    Logger.Instance.Log(LogLevel.Error, string.Format("Failed to refresh devices, error code: {0}", exitCode));
                     pnpInstallerReturnCodes = PnPInstallerReturnCodes.Error;
                     break;
             }
@@ -292,7 +292,7 @@ namespace CommonUtils.OsSystem.PnP
                 throw new ArgumentNullException(nameof(publishedInfsPath));
             }
 
-            CommonUtils.OsDebugLog.Logger.Instance.Log(LogLevel.Standard, "Uninstalling related INFs...");
+            Logger.Instance.Log(LogLevel.Standard, "Uninstalling related INFs...");
 
             List<string> installedInfsCatalogFiles = new();
             List<string> installedInfsClassGuids = new();
@@ -307,14 +307,14 @@ namespace CommonUtils.OsSystem.PnP
 
             foreach (var oemInfFile in _fileSystem!.GetFilesFromDirectory(publishedInfsPath, "oem*.inf", SearchOption.TopDirectoryOnly))
             {
-                var oemInCatalogFile = _pnpDevice!.GetCatalogFileFromINF(oemInfFile);
+                var oemInfCatalogFile = _pnpDevice!.GetCatalogFileFromINF(oemInfFile);
                 var oemInfClassGuid = _pnpDevice!.GetClassGuidFromINF(oemInfFile);
 
                 // Having the same CatalogFile name and ClassGuid means that it is most likely a PnP driver we tried to install earlier.
                 // If it is then we plan to remove it as part of uninstallation process.
-                if (!string.IsNullOrEmpty(oemInCatalogFile) &&
+                if (!string.IsNullOrEmpty(oemInfCatalogFile) &&
                     !string.IsNullOrEmpty(oemInfClassGuid) &&
-                    installedInfsCatalogFiles.Where((catalogFile, i) => catalogFile == oemInCatalogFile && installedInfsClassGuids[i] == oemInfClassGuid).Any())
+                    installedInfsCatalogFiles.Where((catalogFile, i) => catalogFile == oemInfCatalogFile && installedInfsClassGuids[i] == oemInfClassGuid).Any())
                 {
                     relatedInfFiles.Add(Path.GetFileName(oemInfFile));
                 }
@@ -335,7 +335,7 @@ namespace CommonUtils.OsSystem.PnP
                         case PnPInstallerReturnCodes.RebootRequired:
                             break;
                         default:
-                            CommonUtils.OsDebugLog.Logger.Instance.Log(LogLevel.Error, "Failed to uninstall INF: " + infFile);
+                            Logger.Instance.Log(LogLevel.Error, "Failed to uninstall INF: " + infFile);
                             return returnCode;
                     }
                 }

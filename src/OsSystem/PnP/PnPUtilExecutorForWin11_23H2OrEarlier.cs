@@ -107,8 +107,6 @@ namespace CommonUtils.OsSystem.PnP
                 throw new SystemException("Failed to enumerate devices");
             }
 
-            FileSystem fileSystem = new FileSystem(new DirectoryInfoWrapper());
-
             string[] pnputilEnumeratedDevices = runPnpUtilOutput.Split('\n');
             if (pnputilEnumeratedDevices.Length == 0)
             {
