@@ -21,8 +21,8 @@ namespace CommonUtils.Network
         private ArraySegment<byte> _arraySegment;
         private Task<WebSocketReceiveResult> _receiving;
 
-        private const int NOTIFICATION_TIMEOUT = 30 * 1000; // 30 seconds
-        private const int MAX_BUFFER_SIZE = 4 * 1024; // 4k
+        internal const int NOTIFICATION_TIMEOUT = 30 * 1000; // 30 seconds
+        internal const int MAX_BUFFER_SIZE = 4 * 1024; // 4k
 
         private readonly object _disposeLock = new object();
 

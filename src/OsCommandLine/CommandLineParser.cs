@@ -391,7 +391,7 @@ namespace CommonUtils.OsCommandLine
             commandLineParameter = null;
             foreach (var entry in _switchesValues)
             {
-                if (entry.Value.Parameters != null && entry.Value.Parameters.Contains((string)parameter))
+                if (entry.Value.Parameters != null && entry.Value.Parameters.Contains(parameter))
                 {
                     commandLineParameter = entry.Value;
                     return CommandLineParserReturnCode.SUCCESS;

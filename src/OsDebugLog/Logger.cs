@@ -72,7 +72,7 @@ namespace CommonUtils.OsDebugLog
         private Logger()
         {
             // default debug level
-            Level = LogLevel.Warning;
+            Level = DEFAULT_LOG_LEVEL;
 
             // get rid of any older log files left over.
             if (File.Exists(LogFilePath)) File.Delete(LogFilePath);

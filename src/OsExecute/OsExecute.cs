@@ -146,8 +146,7 @@ namespace CommonUtils.OsExecute
 
         public int RunPowershell(string args)
         {
-            var output = Run(POWERSHELL_PATH, "-NoProfile -NonInteractive -WindowStyle Hidden -InputFormat None -ExecutionPolicy Bypass -Command \"" + args + "\"", out _, true);
-            return output;
+            return Run(POWERSHELL_PATH, "-NoProfile -NonInteractive -WindowStyle Hidden -InputFormat None -ExecutionPolicy Bypass -Command \"" + args + "\"", out _, true);
         }
 
         public int RunPowershell(string args, out string output)

@@ -110,7 +110,7 @@ namespace CommonUtils.WRT
 
             while (!isCompleted)
             {
-                var notification = clientWebSocketWrapper.GetBuffer(30000, 4096);
+                var notification = clientWebSocketWrapper.GetBuffer(ClientWebSocketWrapper.NOTIFICATION_TIMEOUT, ClientWebSocketWrapper.MAX_BUFFER_SIZE);
 
                 if (notification.Length == 0)
                 {
