@@ -34,9 +34,7 @@ namespace CommonUtils.OsFiles
 		{
 			using SHA384 sha384 = SHA384.Create();
 			using FileStream fileStream = File.OpenRead(filename);
-			string result = BitConverter.ToString(sha384.ComputeHash(fileStream)).Replace("-", "").ToLowerInvariant();
-			fileStream.Close();
-			return result;
+			return BitConverter.ToString(sha384.ComputeHash(fileStream)).Replace("-", "").ToLowerInvariant();
 		}
 
 		public virtual DirectoryInfo CreateDirectory(string path)
