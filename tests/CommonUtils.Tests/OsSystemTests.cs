@@ -43,7 +43,7 @@ namespace CommonUtils.Tests
         {
             using var temp = new TempFolder();
             var name = "cu" + Guid.NewGuid().ToString("N").Substring(0, 8);
-            var program = temp.File(name, "#!/bin/sh\necho \"$@\" > \"$0.args\"\nsleep 60\n");
+            var program = temp.File(name, "#!/bin/sh\nsleep 60 &\nuntil read c < /proc/$!/comm && [ \"$c\" = sleep ]; do :; done\necho \"$@\" > \"$0.args\"\nwait\n");
             File.SetUnixFileMode(program, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
 
             Assert.False(_osSystem.IsProcessRunning(name, out var count));
