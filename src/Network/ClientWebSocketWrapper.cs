@@ -10,7 +10,7 @@ namespace CommonUtils.Network
     public interface IClientWebSocketWrapper
     {
         Task ConnectAsync(Uri uri);
-        string GetBuffer(int timeout = 30 * 1000, int maxBufferSize = 4 * 1024);
+        string GetBuffer(int timeout = ClientWebSocketWrapper.NOTIFICATION_TIMEOUT, int maxBufferSize = ClientWebSocketWrapper.MAX_BUFFER_SIZE);
         void Close();
     }
 
